@@ -28,5 +28,13 @@ namespace Kitbag.Tests
         public string Path(string name) => System.IO.Path.Combine(Folder, "BepInEx", "config", name);
 
         public string LoadoutFile => Path($"Kitbag/{Character}.txt");
+
+        public string Journal => File.ReadAllText(Path($"Kitbag/{Character}.journal.txt"));
+
+        /// <summary>What a chest holds, as show prints it.</summary>
+        public string Holds(string chest) => Do("show").Split('\n').First(l => l.StartsWith(chest + ":")).Trim();
+
+        /// <summary>What the inventory has in a cell (from 1), as show prints it.</summary>
+        public string Cell(int x, int y) => Do("show").Split('\n').FirstOrDefault(l => l.StartsWith($"  {x},{y}  "))?.Substring($"  {x},{y}  ".Length).Trim();
     }
 }
