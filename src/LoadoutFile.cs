@@ -85,15 +85,16 @@ namespace Kitbag
                 else if (StartsWithWord(line, "recovering:"))
                 {
                     // Only the first space splits the line, so "recovering: g1 Boss run" gives
-                    // grave "g1" and loadout "Boss run".
+                    // grave "g1" and loadout "Boss run". The loadout is empty when it was deleted
+                    // mid-run.
                     string[] parts = line.Substring("recovering:".Length).Trim().Split(new[] { ' ' }, 2,
                         System.StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length == 2)
+                    if (parts.Length >= 1)
                     {
                         book.Grave = parts[0];
-                        book.ReturnTo = parts[1].Trim();
+                        book.ReturnTo = parts.Length == 2 ? parts[1].Trim() : "";
                     }
-                    else errors.Add(string.Format("line {0}: expected the grave and a loadout name after \"recovering:\"", number));
+                    else errors.Add(string.Format("line {0}: expected the grave after \"recovering:\"", number));
                 }
                 else if (StartsWithWord(line, "grave world:"))
                 {

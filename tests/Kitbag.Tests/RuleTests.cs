@@ -58,6 +58,17 @@ namespace Kitbag.Tests
         }
 
         [Fact]
+        public void LoadoutFileReadsRecoveringAndGraveWorldLinesWithoutTheirNames()
+        {
+            var errors = new List<string>();
+            LoadoutBook book = LoadoutFile.Read("recovering: 1:12 \ngrave world: 4242\nrecovering:\n", errors);
+
+            Assert.True(book.Recovering);
+            Assert.Equal(("1:12", "", "4242", ""), (book.Grave, book.ReturnTo, book.GraveWorld, book.GraveWorldName));
+            Assert.Equal(new[] { "line 3: expected the grave after \"recovering:\"" }, errors);
+        }
+
+        [Fact]
         public void NameFilterMatchesWholeIdsWithWildcards()
         {
             var filter = new NameFilter(" Trophy* , stone_*,Wood.Log,");
