@@ -68,7 +68,8 @@ public class InventoryGui : MonoBehaviour
         m_root.SetActive(true);
         if (container != m_currentContainer) CloseContainer();
         m_currentContainer = container;
-        if (container != null) container.SetInUse(true);
+        // A chest another game controls is in use on that game, not on this one.
+        if (container != null && container.m_nview.IsOwner()) container.SetInUse(true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -81,7 +82,7 @@ public class InventoryGui : MonoBehaviour
 
     public void CloseContainer()
     {
-        if (m_currentContainer != null) m_currentContainer.SetInUse(false);
+        if (m_currentContainer != null && m_currentContainer.m_nview.IsOwner()) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         m_container.gameObject.SetActive(false);
     }
