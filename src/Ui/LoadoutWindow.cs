@@ -220,7 +220,8 @@ namespace Kitbag.Ui
         /// <summary>True if the selected loadout item can be worn (so the Worn tick applies to it).</summary>
         public static bool SelectedIsWearable()
         {
-            var item = Selected == null || _view == null ? null : _view.GetItemAt(Selected.Pos.x, Selected.Pos.y);
+            // Made from the slot itself: the view is only rebuilt on the next Update, after a change.
+            var item = Selected == null ? null : StandIn(Selected);
             return item != null && item.IsEquipable();
         }
 
