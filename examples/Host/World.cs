@@ -57,6 +57,7 @@ namespace Host
             Started = Capture(() =>
             {
                 Frames.Clear();
+                ZInput.pointerPosition = Vector3.zero;
                 Paths.GameRootPath = gameFolder;
                 foreach (var word in new[] { ("piece_chest", "Chest"), ("piece_tombstone", "Grave"), ("inventory_takeall", "Take all"), ("inventory_stackall", "Stack all") }
                              .Concat(Items.Select(i => ("item_" + i.id.ToLowerInvariant(), i.name))))
@@ -107,11 +108,18 @@ namespace Host
             });
         }
 
-        /// <summary>Runs one action line and then a frame; returns what the game printed.</summary>
+        /// <summary>Runs one action line as the input of a frame; returns what the game printed.</summary>
         public string Do(string line) => Capture(() =>
         {
-            Act(line.Trim());
-            Frames.Run();
+            string[] words = line.Trim().Split(new[] { ' ' }, 2);
+            if (words[0] == "wait") Frames.Wait(float.Parse(words[1], CultureInfo.InvariantCulture));
+            else if (words[0] == "die")
+            {
+                Frames.Run(Player.Die);
+                Chests[++m_graves == 1 ? "grave" : "grave" + m_graves] = Frames.Roots.Select(r => r.GetComponent<TombStone>()).Last(t => t != null).m_container;
+                Frames.Run(Player.Respawn);
+            }
+            else Frames.Run(() => Act(line.Trim()));
         });
 
         private void Act(string line)
@@ -189,15 +197,6 @@ namespace Host
                     break;
                 case "wheel":
                     ZInput.Scroll(float.Parse(rest, CultureInfo.InvariantCulture));
-                    break;
-                case "die":
-                    Player.Die();
-                    Frames.Run();
-                    Chests[++m_graves == 1 ? "grave" : "grave" + m_graves] = Frames.Roots.Select(r => r.GetComponent<TombStone>()).Last(t => t != null).m_container;
-                    Player.Respawn();
-                    break;
-                case "wait":
-                    Frames.Wait(float.Parse(rest, CultureInfo.InvariantCulture));
                     break;
                 case "show":
                     Show();

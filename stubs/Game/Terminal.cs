@@ -153,8 +153,8 @@ public static class ZInput
 
     public static Vector3 pointerPosition { get; set; }
 
-    /// <summary>The key goes down in the next frame.</summary>
-    public static void Press(KeyCode key) => Down[key] = Time.frameCount + 1;
+    /// <summary>The key goes down in this frame.</summary>
+    public static void Press(KeyCode key) => Down[key] = Time.frameCount;
 
     public static void Hold(KeyCode key, bool held)
     {
@@ -162,11 +162,11 @@ public static class ZInput
         else Held.Remove(key);
     }
 
-    /// <summary>The mouse button goes down in the next frame.</summary>
-    public static void PressMouse(int button) => MouseDown[button] = Time.frameCount + 1;
+    /// <summary>The mouse button goes down in this frame.</summary>
+    public static void PressMouse(int button) => MouseDown[button] = Time.frameCount;
 
-    /// <summary>The wheel turns in the next frame.</summary>
-    public static void Scroll(float value) => s_wheel = (value, Time.frameCount + 1);
+    /// <summary>The wheel turns in this frame.</summary>
+    public static void Scroll(float value) => s_wheel = (value, Time.frameCount);
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Down.TryGetValue(key, out int frame) && frame == Time.frameCount;
 

@@ -299,13 +299,15 @@ namespace UnityEngine
     public static class Frames
     {
         /// <summary>
-        /// One frame: advances the clock, calls Update on every active behaviour, then steps each
+        /// One frame: advances the clock, takes the player's input (clicks and keys, as Unity's
+        /// event system does first), calls Update on every active behaviour, then steps each
         /// coroutine once.
         /// </summary>
-        public static void Run()
+        public static void Run(Action input = null)
         {
             Time.frameCount++;
             Time.time += Time.deltaTime;
+            input?.Invoke();
             List<MonoBehaviour> behaviours = Behaviours();
             foreach (MonoBehaviour behaviour in behaviours)
                 if (!behaviour.m_destroyed && behaviour.enabled && behaviour.gameObject.activeInHierarchy) behaviour.Send("Update");
