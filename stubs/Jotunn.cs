@@ -6,21 +6,17 @@ using UnityEngine.UI;
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
+    public enum CompatibilityLevel { NotEnforced }
 
-    public enum VersionStrictness { None, Minor }
+    public enum VersionStrictness { Minor }
 
+    /// <summary>What Jotunn checks of the mod when a player joins; nobody joins the stand-in.</summary>
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibility : Attribute
     {
         public NetworkCompatibility(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
         {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
     }
 }
 
@@ -70,8 +66,6 @@ namespace Jotunn.Managers
             GameObject obj = Element("Text", parent, anchorMin, anchorMax, position, width, height, typeof(Text));
             var label = obj.GetComponent<Text>();
             label.text = text;
-            label.font = font;
-            label.fontSize = fontSize;
             label.color = color;
             return obj;
         }
@@ -100,7 +94,6 @@ namespace Jotunn.Managers
             var label = obj.GetComponent<Text>();
             label.text = text;
             label.color = color;
-            label.font = AveriaSerifBold;
             label.alignment = TextAnchor.MiddleCenter;
         }
     }

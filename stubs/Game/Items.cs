@@ -46,8 +46,8 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Legs, Trophy,
-            TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, TwoHandedWeaponLeft, Trinket,
+            Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Legs, Trophy,
+            TwoHandedWeapon, Torch, Shoulder, Utility, Tool, TwoHandedWeaponLeft, Trinket,
         }
 
         /// <summary>What every copy of the item shares.</summary>

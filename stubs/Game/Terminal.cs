@@ -17,18 +17,12 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public readonly string Command;
-        public readonly string Description;
-        public readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
         private readonly ConsoleEvent m_action;
 
-        /// <summary>Registers the command under its name.</summary>
+        /// <summary>Registers the command under its name. The stand-in has no help list and no tab completion.</summary>
         public ConsoleCommand(string command, string description, ConsoleEvent action, ConsoleOptionsFetcher optionsFetcher = null)
         {
-            Command = command;
-            Description = description;
             m_action = action;
-            m_tabOptionsFetcher = optionsFetcher;
             Commands[command] = this;
         }
 
@@ -38,12 +32,10 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             Context = context;
         }

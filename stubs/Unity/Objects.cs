@@ -106,8 +106,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)m_components[0];
 
-        public GameObject gameObject => this;
-
         public bool activeSelf => m_active;
 
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -205,8 +203,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
 
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -234,11 +230,6 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
-
     public class Coroutine
     {
         internal readonly IEnumerator m_routine;
@@ -246,7 +237,7 @@ namespace UnityEngine
         internal Coroutine(IEnumerator routine) => m_routine = routine;
     }
 
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
 
@@ -310,7 +301,7 @@ namespace UnityEngine
             input?.Invoke();
             List<MonoBehaviour> behaviours = Behaviours();
             foreach (MonoBehaviour behaviour in behaviours)
-                if (!behaviour.m_destroyed && behaviour.enabled && behaviour.gameObject.activeInHierarchy) behaviour.Send("Update");
+                if (!behaviour.m_destroyed && behaviour.gameObject.activeInHierarchy) behaviour.Send("Update");
             foreach (MonoBehaviour behaviour in behaviours) behaviour.StepCoroutines();
         }
 

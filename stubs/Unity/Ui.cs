@@ -71,8 +71,6 @@ namespace UnityEngine.UI
     {
         public string text { get; set; } = "";
         public Color color { get; set; }
-        public Font font { get; set; }
-        public int fontSize { get; set; } = 14;
         public TextAnchor alignment { get; set; }
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
