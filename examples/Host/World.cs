@@ -111,7 +111,16 @@ namespace Host
         /// <summary>Runs one action line as the input of a frame; returns what the game printed.</summary>
         public string Do(string line) => Capture(() =>
         {
-            string[] words = line.Trim().Split(new[] { ' ' }, 2);
+            try { Step(line.Trim()); }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException)
+            {
+                System.Console.WriteLine($"Can't read \"{line.Trim()}\": {e.Message}");
+            }
+        });
+
+        private void Step(string line)
+        {
+            string[] words = line.Split(new[] { ' ' }, 2);
             if (words[0] == "wait") Frames.Wait(float.Parse(words[1], CultureInfo.InvariantCulture));
             else if (words[0] == "die")
             {
@@ -119,8 +128,8 @@ namespace Host
                 Chests[++m_graves == 1 ? "grave" : "grave" + m_graves] = Frames.Roots.Select(r => r.GetComponent<TombStone>()).Last(t => t != null).m_container;
                 Frames.Run(Player.Respawn);
             }
-            else Frames.Run(() => Act(line.Trim()));
-        });
+            else Frames.Run(() => Act(line));
+        }
 
         private void Act(string line)
         {
