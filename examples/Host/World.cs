@@ -242,8 +242,7 @@ namespace Host
             int fields = 0;
             foreach (GameObject go in Frames.Roots.Where(r => r.transform is RectTransform).SelectMany(r => r.GetComponentsInChildren<Transform>().Select(t => t.gameObject)))
             {
-                if ((go.transform.GetComponentInParent<Button>() is Button inButton && inButton != null && inButton.gameObject != go) ||
-                    (go.transform.parent?.GetComponentInParent<InventoryGrid>() is InventoryGrid inGrid && inGrid != null)) continue;
+                if (go.transform.GetComponentInParent<Button>() is Button inButton && inButton != null && inButton.gameObject != go) continue;
                 if (go.GetComponent<Button>() != null) System.Console.WriteLine($"[{Label(go)}]");
                 else if (go.GetComponent<InputField>() is InputField field && field != null)
                     System.Console.WriteLine($"field {++fields}: \"{field.text}\"{(field.text.Length == 0 ? $" ({field.placeholder})" : "")}");

@@ -3,9 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 public class InventoryGrid : MonoBehaviour
 {
@@ -15,10 +13,7 @@ public class InventoryGrid : MonoBehaviour
     {
         public Vector2i Position;
         public GameObject m_go;
-        public Image m_icon;
-        public TMP_Text m_amount;
         public GameObject m_selected;
-        public GameObject m_equiped;
     }
 
     public RectTransform m_gridRoot;
@@ -34,18 +29,11 @@ public class InventoryGrid : MonoBehaviour
 
     public Inventory GetInventory() => m_inventory;
 
-    /// <summary>Shows the inventory: one element per cell, with its item's icon, amount and worn mark.</summary>
+    /// <summary>Shows the inventory: one element per cell, which the clicks go to.</summary>
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
     {
         m_inventory = inventory;
         if (m_elements.Count != inventory.GetWidth() * inventory.GetHeight() || m_elements.Any(e => e.m_go == null)) Build(inventory);
-        foreach (Element element in m_elements)
-        {
-            ItemDrop.ItemData item = inventory.GetItemAt(element.Position.x, element.Position.y);
-            element.m_icon.sprite = item?.GetIcon();
-            element.m_amount.text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack.ToString() : "";
-            element.m_equiped.SetActive(item != null && item.m_equipped);
-        }
     }
 
     /// <summary>Scrolls back to the top.</summary>
@@ -73,7 +61,7 @@ public class InventoryGrid : MonoBehaviour
         for (int y = 0; y < inventory.GetHeight(); y++)
         for (int x = 0; x < inventory.GetWidth(); x++)
         {
-            var go = new GameObject("Element", typeof(RectTransform), typeof(Image));
+            var go = new GameObject("Element", typeof(RectTransform));
             go.transform.SetParent(m_gridRoot, false);
             var rect = (RectTransform)go.transform;
             rect.anchorMin = rect.anchorMax = rect.pivot = topLeft;
@@ -83,19 +71,17 @@ public class InventoryGrid : MonoBehaviour
             {
                 Position = new Vector2i(x, y),
                 m_go = go,
-                m_icon = go.GetComponent<Image>(),
-                m_amount = Child(go, "amount").AddComponent<TMP_Text>(),
-                m_selected = Child(go, "selected"),
-                m_equiped = Child(go, "equiped"),
+                m_selected = Selected(go),
             });
         }
     }
 
-    private static GameObject Child(GameObject parent, string name)
+    // The highlight of a selected cell, off until something selects it.
+    private static GameObject Selected(GameObject element)
     {
-        var child = new GameObject(name, typeof(RectTransform));
-        child.transform.SetParent(parent.transform, false);
-        if (name != "amount") child.SetActive(false);
-        return child;
+        var selected = new GameObject("selected", typeof(RectTransform));
+        selected.transform.SetParent(element.transform, false);
+        selected.SetActive(false);
+        return selected;
     }
 }

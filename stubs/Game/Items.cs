@@ -23,7 +23,6 @@ public struct Vector2i : IEquatable<Vector2i>
     public bool Equals(Vector2i other) => this == other;
     public override bool Equals(object other) => other is Vector2i v && v == this;
     public override int GetHashCode() => x * 397 ^ y;
-    public override string ToString() => $"({x}, {y})";
 }
 
 /// <summary>The item prefabs, each a game object with an ItemDrop.</summary>

@@ -53,7 +53,7 @@ public class Container : MonoBehaviour
     }
 
     /// <summary>Moves what the player carries of the items this chest holds into it.</summary>
-    public int StackAll(Player player)
+    public void StackAll(Player player)
     {
         int moved = 0;
         foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems().ToList())
@@ -66,7 +66,6 @@ public class Container : MonoBehaviour
         }
         player.GetInventory().Changed();
         player.Message(MessageHud.MessageType.Center, $"Stacked {moved} items");
-        return moved;
     }
 
     // Runs on the owner's game: refused while someone there has it open, else the asker owns it now.
@@ -105,13 +104,12 @@ public class Piece : MonoBehaviour
     public void SetCreator(long uid) => m_creator = uid;
 }
 
-/// <summary>A ward: within its radius only its builder and those it permits may open things.</summary>
+/// <summary>A ward: within its radius only its builder may open things.</summary>
 public class PrivateArea : MonoBehaviour
 {
     private static readonly List<PrivateArea> All = new List<PrivateArea>();
 
     public float m_radius = 32f;
-    public List<long> m_permitted = new List<long>();
 
     private void Awake() => All.Add(this);
 
@@ -122,9 +120,8 @@ public class PrivateArea : MonoBehaviour
 
     private bool HaveLocalAccess()
     {
-        long me = Game.instance.GetPlayerProfile().GetPlayerID();
         var piece = GetComponent<Piece>();
-        return (piece != null && piece.GetCreator() == me) || m_permitted.Contains(me);
+        return piece != null && piece.GetCreator() == Game.instance.GetPlayerProfile().GetPlayerID();
     }
 }
 
