@@ -161,7 +161,10 @@ namespace Host
                     if (Find(rest) is Container used)
                     {
                         // Another player opens or closes it on the game that controls it.
+                        long me = ZNet.instance.m_uid;
+                        ZNet.instance.m_uid = used.m_nview.GetZDO().GetOwner();
                         used.SetInUse(!used.IsInUse());
+                        ZNet.instance.m_uid = me;
                         System.Console.WriteLine($"{rest} is {(used.IsInUse() ? "open" : "closed")} by another player");
                     }
                     break;

@@ -118,7 +118,8 @@ public static class TextInput
 {
     public static bool m_open;
 
-    public static bool IsVisible() => m_open;
+    /// <summary>Open, or a field has the keys while the game's input is blocked.</summary>
+    public static bool IsVisible() => m_open || Jotunn.Managers.GUIManager.InputBlocked;
 }
 
 public static class StoreGui

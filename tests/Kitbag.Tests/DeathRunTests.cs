@@ -61,12 +61,13 @@ namespace Kitbag.Tests
         }
     
         [Fact]
-        public void HandOverReportsRefusedAndUnansweredChests()
+        public void HandOverSkipsOpenChestsAndReportsRefusedAndUnansweredOnes()
         {
             var play = new Play();
             WantFlint(play);
 
-            play.Do("busy friend", "key O");
+            Assert.Contains("[TopLeft] Skipped chests: 1 someone has open, 2 you can't open", play.Do("busy friend", "key O"));
+            play.Do("busy friend", "key O", "busy friend");
             Assert.Contains("1 another player's game wouldn't hand over (usually because it's open)", play.Do("wait 1"));
             Assert.Equal(Host.World.FriendPeer, play.World.Chests["friend"].m_nview.GetZDO().GetOwner());
 

@@ -22,7 +22,8 @@ namespace Kitbag.Tests
             Assert.Contains("[Main  (active)]\n[Boss run]\nfield 1: \"Main\"", screen);
             Assert.Contains("Pick a loadout. Use makes it the one O refills from.", screen);
 
-            play.Do("field 1 Farm");
+            Assert.Equal("", play.Do("field 1 Farm", "key O"));
+            Assert.Contains("Kitbag: Main is all set.", play.Do("key Return", "key O"));
             Assert.Contains("Saved Farm: 12 slots. Press Use to make it the active one.", Click(play, "Save as new"));
             play.Do("click Boss run", "field 1 Boss fight");
             Assert.Contains("Renamed Boss run to Boss fight.", Click(play, "Rename"));
