@@ -233,8 +233,7 @@ namespace Host
         private void Show()
         {
             System.Console.WriteLine("Inventory:");
-            foreach (ItemDrop.ItemData item in Player.GetInventory().GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
-                System.Console.WriteLine($"  {item.m_gridPos.x + 1},{item.m_gridPos.y + 1}  {Describe(item)}{(Player.IsItemEquiped(item) ? " (worn)" : "")}");
+            Cells(Player.GetInventory(), Player.IsItemEquiped);
             foreach (KeyValuePair<string, Container> chest in Chests.Where(c => c.Value != null))
                 System.Console.WriteLine($"{chest.Key}: " + string.Join(", ", chest.Value.GetInventory().GetAllItems().Select(Describe)));
         }
@@ -243,7 +242,7 @@ namespace Host
         private void Screen()
         {
             int fields = 0;
-            foreach (GameObject go in Frames.Roots.Where(r => r.transform is RectTransform).SelectMany(r => r.GetComponentsInChildren<Transform>().Select(t => t.gameObject)))
+            foreach (GameObject go in Visible<Transform>().Select(t => t.gameObject))
             {
                 if (go.transform.GetComponentInParent<Button>() is Button inButton && inButton != null && inButton.gameObject != go) continue;
                 if (go.GetComponent<Button>() != null) System.Console.WriteLine($"[{Label(go)}]");
@@ -253,10 +252,16 @@ namespace Host
                 else if (go.GetComponent<InventoryGrid>() is InventoryGrid grid && grid != null && grid.GetInventory() is Inventory inventory)
                 {
                     System.Console.WriteLine($"{GridName(grid)} grid:");
-                    foreach (ItemDrop.ItemData item in inventory.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
-                        System.Console.WriteLine($"  {item.m_gridPos.x + 1},{item.m_gridPos.y + 1}  {Describe(item)}{(item.m_equipped ? " (worn)" : "")}");
+                    Cells(inventory, item => item.m_equipped);
                 }
             }
+        }
+
+        // Each item by its cell, row by row.
+        private static void Cells(Inventory inventory, Func<ItemDrop.ItemData, bool> worn)
+        {
+            foreach (ItemDrop.ItemData item in inventory.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
+                System.Console.WriteLine($"  {item.m_gridPos.x + 1},{item.m_gridPos.y + 1}  {Describe(item)}{(worn(item) ? " (worn)" : "")}");
         }
 
         private static string Describe(ItemDrop.ItemData item) =>
