@@ -952,6 +952,11 @@ namespace Kitbag {
                                           $"{target.m_gridPos.y + 1}, outside the loadout");
                         _report.Arranged(1);
                     }
+                    // A stack whose share was zero has been moved out whole; it's removed like an
+                    // emptied giver.
+                    if (stack.m_stack <= 0) {
+                        Inv.m_inventory.Remove(stack);
+                    }
                 }
             }
 
