@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace Kitbag
 {
-    [BepInPlugin("com.callazo.kitbag", "Kitbag", "0.1.0")]
+    [BepInPlugin(ModInfo.Guid, ModInfo.Name, ModInfo.Version)]
     [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
     [BepInProcess("valheim.exe")]
     [NetworkCompatibility(CompatibilityLevel.NotEnforced, VersionStrictness.Minor)]
@@ -34,7 +34,7 @@ namespace Kitbag
         private const string ChestsSection = "2 - Chests";
         private const string ReportSection = "3 - Report";
 
-        private readonly Harmony _harmony = new Harmony("com.callazo.kitbag");
+        private readonly Harmony _harmony = new Harmony(ModInfo.Guid);
 
         private void Awake()
         {
@@ -64,7 +64,7 @@ namespace Kitbag
             Config.SaveOnConfigSet = true;
 
             _harmony.PatchAll();
-            Logger.LogInfo("Kitbag 0.1.0 loaded");
+            Logger.LogInfo($"{ModInfo.Name} {ModInfo.Version} loaded");
         }
 
         private void Update()

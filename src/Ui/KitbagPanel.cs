@@ -430,7 +430,7 @@ namespace Kitbag.Ui
             top += 118f;
 
             _slotLabel = AddText(group, "", top, RowHeight, 16, gui.ValheimOrange);
-            top += RowHeight + 6f;
+            top += RowHeight + Gap;
 
             // Stack size, with steps and a type-in. Hidden for gear and single items.
             AmountRow.Add(AddButton(group, "-", top, 40, ButtonHeight, -107, () => StepAmount(-1)));

@@ -506,7 +506,7 @@ namespace Kitbag.Ui
 
         private static void RemoveDumpButton()
         {
-            var button = FindDeep(_window.transform, "KitbagDump");
+            var button = FindDeep(_window.transform, DumpButton.Name);
             // DestroyImmediate, so the button is gone before the window is shown or measured in
             // the same frame.
             if (button != null) Object.DestroyImmediate(button.gameObject);
