@@ -37,14 +37,14 @@ namespace Kitbag
                 if (book.GraveWorld.Length > 0)
                     sb.AppendLine("grave world: " + book.GraveWorld + " " + book.GraveWorldName);
             }
-            foreach (Loadout c in book.Loadouts)
+            foreach (Loadout loadout in book.Loadouts)
             {
                 sb.AppendLine();
-                sb.AppendLine("loadout: " + c.Name);
+                sb.AppendLine("loadout: " + loadout.Name);
                 // Item IDs are padded to the longest one so the columns line up. A loadout with no
                 // slots would make Max throw, hence the zero.
-                int width = c.Slots.Count == 0 ? 0 : c.Slots.Max(s => s.Prefab.Length);
-                foreach (LoadoutSlot s in c.Slots)
+                int width = loadout.Slots.Count == 0 ? 0 : loadout.Slots.Max(s => s.Prefab.Length);
+                foreach (LoadoutSlot s in loadout.Slots)
                 {
                     // Positions are stored from 0 and written from 1, so slot (0,0) is written as
                     // 1,1.

@@ -106,17 +106,17 @@ internal sealed class Workspace
         // A single item going into a chest loses the tags a run put on it; they are put back
         // if it doesn't move after all.
         int moved = amount;
-        string origin_source = null, origin_deathRun = null;
+        string originSource = null, originDeathRun = null;
         // Only a single item moving into a chest is stripped, since it keeps its identity; stacks
         // merge and are not stamped.
         if (maxStack <= 1 && !to.IsPlayer)
         {
-            if (item.m_customData.TryGetValue(SourceKey, out origin_source))
+            if (item.m_customData.TryGetValue(SourceKey, out originSource))
             {
                 item.m_customData.Remove(SourceKey);
             }
 
-            if (item.m_customData.TryGetValue(DeathRunKey, out origin_deathRun))
+            if (item.m_customData.TryGetValue(DeathRunKey, out originDeathRun))
             {
                 item.m_customData.Remove(DeathRunKey);
             }
@@ -178,14 +178,14 @@ internal sealed class Workspace
             // Nothing moved, so the tags stripped above are put back on the item that stayed.
             if (done == 0)
             {
-                if (origin_source != null)
+                if (originSource != null)
                 {
-                    item.m_customData[SourceKey] = origin_source;
+                    item.m_customData[SourceKey] = originSource;
                 }
 
-                if (origin_deathRun != null)
+                if (originDeathRun != null)
                 {
-                    item.m_customData[DeathRunKey] = origin_deathRun;
+                    item.m_customData[DeathRunKey] = originDeathRun;
                 }
             }
             else if (!from.IsPlayer && to.IsPlayer && placed != null)

@@ -128,12 +128,12 @@ namespace Kitbag.Patches
         {
             try
             {
-                var zNet = __instance.m_nview;
+                var nview = __instance.m_nview;
                 var container = __instance.m_container;
                 // Only the grave's owner decides this, and only when the grave isn't in use and is
                 // empty. The check runs every time UpdateDespawn is called, so OnGraveEmptied can
                 // be called more than once.
-                if (zNet != null && zNet.IsValid() && zNet.IsOwner() && container != null && !container.IsInUse() && container.GetInventory().NrOfItems() == 0)
+                if (nview != null && nview.IsValid() && nview.IsOwner() && container != null && !container.IsInUse() && container.GetInventory().NrOfItems() == 0)
                     DeathRun.OnGraveEmptied(__instance);
             }
             catch (Exception e) { Plugin.Log.LogError($"Couldn't check a grave: {e}"); }

@@ -77,8 +77,8 @@ namespace Kitbag.Ui
         {
             get
             {
-                var loadouts = LoadoutStore.Current;
-                return loadouts == null || KitbagPanel.Selected == null ? null : loadouts.Find(KitbagPanel.Selected);
+                var book = LoadoutStore.Current;
+                return book == null || KitbagPanel.Selected == null ? null : book.Find(KitbagPanel.Selected);
             }
         }
 
@@ -356,15 +356,15 @@ namespace Kitbag.Ui
         {
             DropHeld();
             _held = slot;
-            var real = _view == null ? null : _view.GetItemAt(slot.Pos.x, slot.Pos.y);
-            if (real == null || gui.m_dragItemPrefab == null) return;
+            var shown = _view == null ? null : _view.GetItemAt(slot.Pos.x, slot.Pos.y);
+            if (shown == null || gui.m_dragItemPrefab == null) return;
             _heldGo = Object.Instantiate(gui.m_dragItemPrefab, gui.transform);
             _heldGo.name = "KitbagHeld";
             var icon = _heldGo.transform.Find("icon");
             var nameText = _heldGo.transform.Find("name");
             var amountText = _heldGo.transform.Find("amount");
-            if (icon != null) icon.GetComponent<Image>().sprite = real.GetIcon();
-            if (nameText != null) nameText.GetComponent<TMP_Text>().text = Localization.instance.Localize(real.m_shared.m_name);
+            if (icon != null) icon.GetComponent<Image>().sprite = shown.GetIcon();
+            if (nameText != null) nameText.GetComponent<TMP_Text>().text = Localization.instance.Localize(shown.m_shared.m_name);
             if (amountText != null) amountText.GetComponent<TMP_Text>().text = slot.Amount > 1 ? slot.Amount.ToString() : "";
             _heldGo.transform.position = ZInput.pointerPosition;
         }
