@@ -1,9 +1,12 @@
+using System;
+using System.Collections.Generic;
+
 namespace Kitbag
 {
     internal sealed class LoadoutBook
     {
         public string Active = "";
-        public readonly System.Collections.Generic.List<Loadout> Loadouts = new System.Collections.Generic.List<Loadout>();
+        public readonly List<Loadout> Loadouts = new List<Loadout>();
 
         // The loadout switched to when a grave is created.
         public string DeathRun = "";
@@ -39,7 +42,7 @@ namespace Kitbag
         /// <summary>
         /// Returns the first match, so of two names differing only in case the earlier one wins.
         /// </summary>
-        public Loadout Find(string name) => Loadouts.Find(l => string.Equals(l.Name, name, System.StringComparison.OrdinalIgnoreCase));
+        public Loadout Find(string name) => Loadouts.Find(l => string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase));
 
         // Looked up by name, ignoring case.
         public Loadout ActiveLoadout => !string.IsNullOrEmpty(Active) ? Find(Active) : null;

@@ -19,7 +19,7 @@ namespace Kitbag
         /// <summary>BepInEx/config/Kitbag, where the per-character loadout files and the journals live.</summary>
         public static string Folder
         {
-            get { return System.IO.Path.Combine(Paths.ConfigPath, "Kitbag"); }
+            get { return Path.Combine(Paths.ConfigPath, "Kitbag"); }
         }
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace Kitbag
 
         public static string FilePath(string key)
         {
-            return System.IO.Path.Combine(Folder, key + ".txt");
+            return Path.Combine(Folder, key + ".txt");
         }
 
         /// <summary>Re-reads the current character's file. Returns its problems, for chat.</summary>

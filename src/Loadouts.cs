@@ -12,11 +12,11 @@ namespace Kitbag
         /// </summary>
         public Vector2i Pos;
         public string Prefab;
+        public int Amount = 1;
+        public bool Worn;
         /// <summary>
         /// Style -1 and Quality 0 mean any; an empty Crafter means any crafter.
         /// </summary>
-        public int Amount = 1;
-        public bool Worn;
         public int Quality;
         public int Style = -1;
         public string Crafter = "";

@@ -13,7 +13,7 @@ namespace Kitbag
 
         public NameFilter(string list)
         {
-            string[] names = (list ?? "").Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries)
+            string[] names = (list ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(n => n.Trim()).Where(n => n.Length > 0).ToArray();
             // With no names _regex stays null, which Matches treats as matching nothing.
             if (names.Length == 0) return;
